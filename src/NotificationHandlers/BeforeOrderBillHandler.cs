@@ -73,6 +73,8 @@ namespace Resto.Front.Api.ReportMetricsPlugin.NotificationHandlers
 
                     var session = operationService.CreateEditSession();
 
+                    // Invariant-culture strings keep the decimal separator a dot whatever the
+                    // terminal locale.
                     session.AddOrderExternalData(BeforeTotalDeletedAmountKey, orderReport.BeforeTotalDeletedAmount.ToString(CultureInfo.InvariantCulture), true, orderToSave);
                     session.AddOrderExternalData(BeforeTotalDeletedSumKey, orderReport.BeforeTotalDeletedSum.ToString(CultureInfo.InvariantCulture), true, orderToSave);
 
@@ -84,8 +86,6 @@ namespace Resto.Front.Api.ReportMetricsPlugin.NotificationHandlers
                         session.AddOrderExternalData(AfterTotalDeletedSumKey, orderReport.AfterTotalDeletedSum.ToString(CultureInfo.InvariantCulture), true, orderToSave);
                     }
 
-                    // Invariant-culture strings keep the decimal separator a dot whatever the
-                    // terminal locale.
                     operationService.SubmitChanges(session, operationService.GetDefaultCredentials());
                 }
                 catch (EntityAlreadyInUseException exception)
